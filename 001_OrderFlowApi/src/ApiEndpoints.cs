@@ -108,7 +108,7 @@ public static class ApiEndpoints
             }
 
             var lines = (req.Lines ?? new()).Select(l => (l.ProductId, l.Quantity));
-            var created = await orders.CreateAsync(customerId, req.PromoCode, lines, validateQuantities: !variant.ApiSkipsQuantityValidation);
+            var created = await orders.CreateAsync(customerId, req.PromoCode, lines, validateQuantity: !variant.ApiSkipsQuantityValidation);
             var dto = await ToDto(created, orders, variant);
             return Results.Created($"/api/orders/{created.Id}", dto);
         }).RequireAuthorization().WithSummary("Create a draft order").AddEndpointFilter<DomainErrorFilter>();

@@ -10,6 +10,11 @@ public record CustomerDto(int Id, string Name, string Email, string Address, str
     public static CustomerDto From(Customer c) => new(c.Id, c.Name, c.Email, c.Address, c.City, c.Country, c.Tier.ToString());
 }
 
+public record ProductDto(int Id, string Sku, string Name, decimal Price, int Stock)
+{
+    public static ProductDto From(Product p) => new(p.Id, p.Sku, p.Name, p.Price, p.Stock);
+}
+
 public record LineDto(int ProductId, string ProductName, decimal UnitPrice, int Quantity, double LineTotal);
 
 /// <summary>

@@ -219,7 +219,7 @@ public sealed class OrderService
     public async Task<OrderTotals> TotalsAsync(Order order, CancellationToken ct = default)
     {
         var customer = order.Customer ?? await _store.GetCustomerAsync(order.CustomerId, ct);
-        var tier = customer?.Tier ?? CustomerTier.Standard;
+        var tier = customer?.Tier ?? CustomerTier.Regular;
         return Pricing.Calculate(order.Lines, tier, await PromoAppliesAsync(order, ct), _rules);
     }
 

@@ -5,7 +5,7 @@ namespace OrderFlow.Application;
 /// <summary>Persistence seam for the order aggregate.</summary>
 public interface IOrderFlowStore
 {
-    Task<List<Product>> SearchProductsAsync(string? q, CancellationToken ct = default);
+    Task<List<Product>> SearchProductsAsync(string? q = null, CancellationToken ct = default);
     Task<Product?> GetProductAsync(int id, CancellationToken ct = default);
     Task<List<Customer>> GetCustomersAsync(CancellationToken ct = default);
     Task<Customer?> GetCustomerAsync(int id, CancellationToken ct = default);

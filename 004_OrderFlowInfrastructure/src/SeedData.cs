@@ -30,7 +30,7 @@ public static class SeedData
         };
         db.Products.AddRange(products);
 
-        var alice = new Customer { Name = "Alice Koval", Email = "alice@example.com", Address = "Khreshchatyk St 22, apt 5", City = "Kyiv", Country = "Ukraine", Tier = CustomerTier.Gold };
+        var alice = new Customer { Name = "Alice Koval", Email = "alice@example.com", Address = "Khreshchatyk St 22, apt 5", City = "Kyiv", Country = "Ukraine", Tier = CustomerTier.VIP };
         var bob = new Customer { Name = "Bob Melnyk", Email = "bob@example.com", Address = "Svobody Ave 10", City = "Lviv", Country = "Ukraine", Tier = CustomerTier.Regular };
         var carol = new Customer { Name = "Carol Shevchenko", Email = "carol@example.com", Address = "Derybasivska St 3", City = "Odesa", Country = "Ukraine", Tier = CustomerTier.Regular };
         db.Customers.AddRange(alice, bob, carol);
@@ -57,24 +57,24 @@ public static class SeedData
                 (Sku("FUR-204"), 1), (Sku("FUR-203"), 1)),
             Order(carol, start.AddDays(2).AddHours(5), Shipped, null,
                 (Sku("STA-005"), 3), (Sku("STA-004"), 10)),
-            Order(alice, start.AddDays(4), Confirmed, null, (Sku("FUR-204"), 2), (Sku("OFF-101"), 1)),
+            Order(alice, start.AddDays(4), Placed, null, (Sku("FUR-204"), 2), (Sku("OFF-101"), 1)),
             Order(bob, start.AddDays(5).AddHours(7), Cancelled, null, (Sku("FUR-201"), 1)),
             Order(carol, start.AddDays(7).AddHours(1), Paid, null, (Sku("FUR-203"), 4)),
             Order(bob, start.AddDays(9).AddHours(3), Shipped, null, (Sku("OFF-102"), 1), (Sku("OFF-103"), 1)),
-            Order(alice, start.AddDays(11).AddHours(6), Confirmed, null, (Sku("STA-003"), 20)),
+            Order(alice, start.AddDays(11).AddHours(6), Placed, null, (Sku("STA-003"), 20)),
             Order(carol, start.AddDays(13).AddHours(2), Paid, null, (Sku("FUR-202"), 1)),
-            Order(bob, start.AddDays(15).AddHours(4), Confirmed, "WELCOME", (Sku("OFF-101"), 1)), // promo applied
+            Order(bob, start.AddDays(15).AddHours(4), Placed, "WELCOME", (Sku("OFF-101"), 1)), // promo applied
             Order(alice, start.AddDays(17).AddHours(1), Shipped, null, (Sku("FUR-201"), 5)),
-            Order(carol, start.AddDays(19).AddHours(8), Pending, null, (Sku("STA-004"), 1)),
-            Order(bob, start.AddDays(21).AddHours(2), Confirmed, null,
+            Order(carol, start.AddDays(19).AddHours(8), Draft, null, (Sku("STA-004"), 1)),
+            Order(bob, start.AddDays(21).AddHours(2), Placed, null,
                 (Sku("FUR-204"), 1),
                 (Sku("FUR-201"), 1),
                 (Sku("FUR-202"), 2)),
-            Order(alice, start.AddDays(23).AddHours(5), Confirmed, null, (Sku("FUR-204"), 6)),
+            Order(alice, start.AddDays(23).AddHours(5), Placed, null, (Sku("FUR-204"), 6)),
 
             // A plain bundle: small stationery, no promo involved.
             Order(carol, start.AddDays(25).AddHours(3), Paid, null, (Sku("STA-001"), 3), (Sku("STA-002"), 3)),
-            Order(alice, start.AddDays(27).AddHours(4), Pending, null), // an empty draft
+            Order(alice, start.AddDays(27).AddHours(4), Draft, null), // an empty draft
         };
         db.Orders.AddRange(orders);
         db.SaveChanges();
@@ -99,9 +99,9 @@ public static class SeedData
             foreach (var (p, q) in lines)
                 order.Lines.Add(new OrderLine { Product = p, ProductId = p.Id, ProductName = p.Name, UnitPrice = p.Price, Quantity = q });
 
-            // Confirmed and later statuses get a placed time, but Cancelled is excluded here and
-            // handled in its own branch below. Pending orders never get one.
-            if (status >= Confirmed && status != Cancelled)
+            // Placed and later statuses get a placed time, but Cancelled is excluded here and
+            // handled in its own branch below. Draft orders never get one.
+            if (status >= Placed && status != Cancelled)
                 order.PlacedAtUtc = createdUtc.AddMinutes(3);
             if (status is Paid or Shipped)
                 order.PaidAtUtc = createdUtc.AddHours(2);
