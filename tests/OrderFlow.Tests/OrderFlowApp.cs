@@ -1,7 +1,11 @@
 using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using OrderFlow.Application;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -11,6 +15,7 @@ namespace OrderFlow.Tests;
 public sealed class OrderFlowApp : WebApplicationFactory<Program>
 {
     public string DbPath { get; }
+    public MailBox Mail { get; } = new();
 
     public OrderFlowApp(string defects = "none", string? dbPath = null)
     {
@@ -19,8 +24,11 @@ public sealed class OrderFlowApp : WebApplicationFactory<Program>
         Server.ToString(); // starts the app while the variable holds
     }
 
-    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
         builder.UseSetting("ConnectionStrings:OrderFlow", $"Data Source={DbPath}");
+        builder.ConfigureTestServices(s => s.AddSingleton<IEmailSender>(Mail));
+    }
 
     /// <summary>A client holding the cookie of the given demo login (password = username).</summary>
     public async Task<HttpClient> LoginAsync(string username)
@@ -37,4 +45,26 @@ public sealed class OrderFlowApp : WebApplicationFactory<Program>
         SqliteConnection.ClearAllPools();
         File.Delete(DbPath);
     }
+}
+
+public sealed class MailBox : IEmailSender
+{
+    public List<(string To, string Subject)> Sent { get; } = [];
+
+    public Task SendAsync(string to, string subject, string body, CancellationToken ct = default)
+    {
+        Sent.Add((to, subject));
+        return Task.CompletedTask;
+    }
+}
+
+public static class Json
+{
+    public static async Task<JsonElement> BodyAsync(this HttpResponseMessage response) =>
+        await response.Content.ReadFromJsonAsync<JsonElement>();
+
+    public static async Task<string?> ErrorAsync(this HttpResponseMessage response) =>
+        (await response.BodyAsync()).GetProperty("error").GetString();
+
+    public static JsonElement Get(this JsonElement e, string name) => e.GetProperty(name);
 }
