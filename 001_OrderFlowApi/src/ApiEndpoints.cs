@@ -16,13 +16,12 @@ public static class ApiEndpoints
 
         // ----- Auth (cookie) -----
         //
-        // Two endpoints. POST /api/auth/login compares username+password in
-        // the clear against the stored user accounts and signs in with the
-        // cookie scheme on success. POST /api/auth/logout clears the cookie.
+        // Two endpoints. POST /api/auth/login checks the password against the
+        // account's stored hash and signs in with the cookie scheme on success. POST /api/auth/logout clears the cookie.
         api.MapPost("/auth/login", async (LoginRequest req, HttpContext http, OrderFlowDbContext db) =>
         {
-            var user = await db.Users.FirstOrDefaultAsync(u => u.Username == req.Username && u.Password == req.Password);
-            if (user is null)
+            var user = await db.Users.FirstOrDefaultAsync(u => u.Username == req.Username);
+            if (user is null || !user.VerifyPassword(req.Password))
             {
                 // Don't even challenge w/ a redirect; the client wants 401/JSON.
                 return Results.Json(new { error = "Invalid username or password." }, statusCode: 401);

@@ -32,7 +32,8 @@ public sealed class OrderService
         string? promoCode,
         IEnumerable<(int ProductId, int Quantity)> lines,
         bool validateQuantity,
-        CancellationToken ct = default)
+        CancellationToken ct = default,
+        bool saveDraft = true)
     {
         var customer = await _store.GetCustomerAsync(customerId, ct)
             ?? throw new NotFoundException("Customer not found.");
@@ -51,7 +52,7 @@ public sealed class OrderService
             await AddLineCoreAsync(order, productId, quantity, validateQuantity, ct);
 
         _store.Add(order);
-        await _store.SaveChangesAsync(ct);
+        if (saveDraft) await _store.SaveChangesAsync(ct);
         return order;
     }
 
@@ -102,8 +103,9 @@ public sealed class OrderService
 
     public async Task<Order> CreateAndPlaceAsync(int customerId, string? promoCode, IEnumerable<(int ProductId, int Quantity)> lines, CancellationToken ct = default)
     {
-        // Always quantity-validated, regardless of the API quantity variant.
-        var order = await CreateAsync(customerId, promoCode, lines, validateQuantity: true, ct);
+        // Always quantity-validated, regardless of the API quantity variant. The draft is saved only
+        // with the placement, so an order that cannot be placed leaves nothing behind.
+        var order = await CreateAsync(customerId, promoCode, lines, validateQuantity: true, ct, saveDraft: false);
         await PlaceCoreAsync(order, ct);
         await _store.SaveChangesAsync(ct);
         return order;

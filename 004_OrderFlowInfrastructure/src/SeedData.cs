@@ -39,10 +39,10 @@ public static class SeedData
         db.SaveChanges();
 
         db.Users.AddRange(
-            new UserAccount { Username = "manager", Password = "manager", Role = "manager" },
-            new UserAccount { Username = "alice", Password = "alice", Role = "customer", CustomerId = alice.Id },
-            new UserAccount { Username = "bob", Password = "bob", Role = "customer", CustomerId = bob.Id },
-            new UserAccount { Username = "carol", Password = "carol", Role = "customer", CustomerId = carol.Id });
+            new UserAccount { Username = "manager", PasswordHash = UserAccount.HashPassword("manager"), Role = "manager" },
+            new UserAccount { Username = "alice", PasswordHash = UserAccount.HashPassword("alice"), Role = "customer", CustomerId = alice.Id },
+            new UserAccount { Username = "bob", PasswordHash = UserAccount.HashPassword("bob"), Role = "customer", CustomerId = bob.Id },
+            new UserAccount { Username = "carol", PasswordHash = UserAccount.HashPassword("carol"), Role = "customer", CustomerId = carol.Id });
 
         // A spread of orders in every lifecycle stage so the history, cancel and invoice
         // flows have data to show on first run.

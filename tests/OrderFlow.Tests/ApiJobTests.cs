@@ -230,7 +230,7 @@ public class ApiJobTests
             var customer = new Customer { Name = "Dan", Email = "dan@example.com" };
             db.Customers.Add(customer);
             db.SaveChanges();
-            db.Users.Add(new UserAccount { Username = "dan", Password = "dan", Role = "customer", CustomerId = customer.Id });
+            db.Users.Add(new UserAccount { Username = "dan", PasswordHash = UserAccount.HashPassword("dan"), Role = "customer", CustomerId = customer.Id });
             db.SaveChanges();
         }
         var dan = await app.LoginAsync("dan");

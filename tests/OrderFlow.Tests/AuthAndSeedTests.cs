@@ -35,6 +35,8 @@ public class AuthAndSeedTests
     {
         using var first = new OrderFlowApp();
         Assert.Equal((12, 3, 4, 16, 23), Counts(first));
+        using (var scope = first.Services.CreateScope())
+            Assert.NotEqual("alice", scope.ServiceProvider.GetRequiredService<OrderFlowDbContext>().Users.Single(u => u.Username == "alice").PasswordHash);
 
         using var second = new OrderFlowApp(dbPath: first.DbPath);
         Assert.Equal((12, 3, 4, 16, 23), Counts(second));

@@ -59,6 +59,10 @@ public class PageTests
         using var app = new OrderFlowApp(defects);
         var (alice, _) = await SignInAsync(app, "alice", "alice");
 
+        var shortOfStock = await PostNewOrderAsync(alice, await alice.GetStringAsync("/Orders/New"), ("ProductId", "7"), ("Quantity", "3"));
+        Assert.Contains("Not enough stock for Laptop stand: 2 available.", await shortOfStock.Content.ReadAsStringAsync());
+        Assert.Contains("1-6 of 6", await alice.GetStringAsync("/Orders"));
+
         var form = await alice.GetStringAsync("/Orders/New");
         var lines = new[] { ("ProductId", "5"), ("Quantity", "2"), ("ProductId", "8"), ("Quantity", "1"), ("ProductId", "0"), ("Quantity", "1") };
         var placed = await PostNewOrderAsync(alice, form, lines);

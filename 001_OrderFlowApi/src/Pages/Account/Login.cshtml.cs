@@ -22,8 +22,8 @@ public class LoginModel : PageModel
 
     public async Task<IActionResult> OnPostAsync(string? returnUrl)
     {
-        var user = await _db.Users.FirstOrDefaultAsync(u => u.Username == Username && u.Password == Password);
-        if (user is null)
+        var user = await _db.Users.FirstOrDefaultAsync(u => u.Username == Username);
+        if (user is null || !user.VerifyPassword(Password))
         {
             Error = "Invalid username or password.";
             return Page();
