@@ -17,7 +17,8 @@ public static class ApiEndpoints
         // ----- Auth (cookie) -----
         //
         // Two endpoints. POST /api/auth/login checks the password against the
-        // account's stored hash and signs in with the cookie scheme on success. POST /api/auth/logout clears the cookie.
+        // account's stored hash and signs in with the cookie scheme on
+        // success. POST /api/auth/logout clears the cookie.
         api.MapPost("/auth/login", async (LoginRequest req, HttpContext http, OrderFlowDbContext db) =>
         {
             var user = await db.Users.FirstOrDefaultAsync(u => u.Username == req.Username);
