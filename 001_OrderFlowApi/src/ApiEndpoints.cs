@@ -178,7 +178,7 @@ public static class ApiEndpoints
             var inv = order.Invoice;
             var address = variant.InvoiceReadsLiveAddress ? order.Customer.FullAddress : inv.BillToAddress;
             var name = variant.InvoiceReadsLiveAddress ? order.Customer.Name : inv.BillToName;
-            var totals = new OrderFlow.Domain.OrderTotals(inv.Subtotal, inv.Discount, inv.Shipping, inv.Net, inv.Vat, inv.Total);
+            var totals = new OrderTotals(inv.Subtotal, inv.Discount, inv.Shipping, inv.Net, inv.Vat, inv.Total);
             return Results.Ok(new InvoiceDto(inv.Number, inv.IssuedAtUtc, order.Number, name, address, Lines(order, variant), Totals(order, totals, variant)));
         }).RequireAuthorization().WithSummary("Invoice of a paid or shipped order").AddEndpointFilter<DomainErrorFilter>();
     }
@@ -212,7 +212,7 @@ public static class ApiEndpoints
     static List<LineDto> Lines(Order o, VariantOptions variant) =>
         o.Lines.Select(l => new LineDto(l.ProductId, l.ProductName, l.UnitPrice, l.Quantity, variant.ApiMoneyArithmeticInDouble ? (double)l.UnitPrice * l.Quantity : (double)l.LineTotal)).ToList();
 
-    static TotalsDto Totals(Order o, OrderFlow.Domain.OrderTotals t, VariantOptions variant)
+    static TotalsDto Totals(Order o, OrderTotals t, VariantOptions variant)
     {
         if (!variant.ApiMoneyArithmeticInDouble)
         {

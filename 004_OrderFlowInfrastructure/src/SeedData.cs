@@ -120,7 +120,7 @@ public static class SeedData
             {
                 // Totals are computed from the lines already added above, so this must run after
                 // the line loop.
-                var totals = OrderFlow.Domain.Pricing.Calculate(order.Lines, c.Tier, false, rules);
+                var totals = Pricing.Calculate(order.Lines, c.Tier, false, rules);
                 order.Invoice = new Invoice
                 {
                     Number = "INV-" + order.Number[3..],
