@@ -213,8 +213,8 @@ public sealed class OrderService
             return true;
 
         var cutoff = order.PlacedAtUtc ?? _clock.UtcNow;
-        var rivals = await _store.CountPlacedOrdersAsync(order.CustomerId, order.Id, cutoff, ct);
-        return rivals == 0;
+        var earlierPlaced = await _store.CountPlacedOrdersAsync(order.CustomerId, order.Id, cutoff, ct);
+        return earlierPlaced == 0;
     }
 
     /// <summary>Totals for the order's lines, customer tier and current promo eligibility.</summary>
